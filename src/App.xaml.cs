@@ -18,7 +18,7 @@ namespace TelraTia
                     "Melrerex – Hata", MessageBoxButton.OK, MessageBoxImage.Error);
             };
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, ex) => ex.SetObserved();
-            MelrerexLicenseCore.MelrerexLicense.ValidateLicenseAtStartup("TelraTia", "2.6.0");
+            SafirLicenseCore.SafirLicense.ValidateLicenseAtStartup("TelraTia", "2.6.0");
             new MainWindow().Show();
         }
     }

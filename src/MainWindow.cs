@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using MelrerexLicenseCore;
+using SafirLicenseCore;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -42,8 +42,8 @@ public partial class MainWindow : Window
         Loaded += (_, _) =>
         {
             LoadStore();
-            TxtDeviceId.Text = "ID: " + MelrerexLicense.GetDeviceId();
-            SetLicenseState(MelrerexLicense.HasUsableLicense(AppName), "Lisans kontrol ediliyor...");
+            TxtDeviceId.Text = "ID: " + SafirLicense.GetDeviceId();
+            SetLicenseState(SafirLicense.HasUsableLicense(AppName), "Lisans kontrol ediliyor...");
             _scheduler = new BackupScheduler(() => _store, LogJobCompleted);
             if (_licenseUnlocked) _scheduler.Start();
             ShowModule(_licenseUnlocked ? "Dashboard" : "License");
@@ -194,9 +194,9 @@ public partial class MainWindow : Window
         RefreshSidebar();
     }
 
-    private void SetLicenseStateFromApiResult(MelrerexApiPingResult result)
+    private void SetLicenseStateFromApiResult(SafirApiPingResult result)
     {
-        var localActive = MelrerexLicense.HasUsableLicense(AppName);
+        var localActive = SafirLicense.HasUsableLicense(AppName);
         var status = result.LicenseActive && !localActive
             ? result.Status + " | Lokal kayıt gerekli"
             : result.Status;
@@ -893,7 +893,7 @@ public partial class MainWindow : Window
         var txtStatus = ReadOnlyText(
             "TelraTia Lisans Durumu\n" + new string('-', 50) +
             "\nUygulama       : TelraTia " + AppVersion +
-            "\nCihaz Kimliği  : " + MelrerexLicense.GetDeviceId() +
+            "\nCihaz Kimliği  : " + SafirLicense.GetDeviceId() +
             "\nKullanım       : " + (_licenseUnlocked ? "AÇIK" : "KİLİTLİ") +
             "\nAPI Durumu     : " + TxtApiStatus.Text +
             "\n\nLisans yoksa veya deneme süresi bittiyse sistem soft-lock moduna geçer, yedek alınamaz.");
