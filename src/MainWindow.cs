@@ -701,7 +701,7 @@ public partial class MainWindow : Window
             try
             {
                 string outFile = file.EndsWith(".telratia", StringComparison.OrdinalIgnoreCase)
-                    ? file[..^12]
+                    ? file[..^9]
                     : file + ".decrypted";
                 
                 EncryptionHelper.DecryptFile(file, outFile, pwd);
