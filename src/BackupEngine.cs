@@ -74,6 +74,9 @@ namespace TelraTia
                 }
                 else
                 {
+                    // Artımlı ve ayna yedek her çalıştırmada aynı klasörü günceller
+                    if (job.BackupType is "Artımlı Yedek" or "Ayna Yedek" || job.MirrorDeleteEnabled)
+                        destFolder = Path.Combine(job.DestinationPath, job.JobName);
                     Directory.CreateDirectory(destFolder);
                     DateTime lastFull = DateTime.MinValue;
                     if (job.BackupType == "Fark Yedek" && !string.IsNullOrEmpty(lastFullBackupTime))

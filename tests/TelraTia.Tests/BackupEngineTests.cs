@@ -95,6 +95,25 @@ public class BackupEngineTests : IDisposable
     }
 
     [Fact]
+    public async Task IncrementalBackupSkipsFilesUnchangedSinceThePreviousRun()
+    {
+        _temp.File("kaynak/sabit.txt");
+        string changed = _temp.File("kaynak/degisen.txt");
+        var job = Job();
+        job.BackupType = "Artımlı Yedek";
+        await BackupEngine.RunJobAsync(job);
+        await Task.Delay(1100);
+        File.WriteAllText(changed, "yeni içerik");
+
+        var run = await BackupEngine.RunJobAsync(job);
+
+        Assert.Equal("Başarılı", run.Result);
+        Assert.Equal((1, 1), (run.CopiedFiles, run.SkippedFiles));
+        string backup = Assert.Single(Directory.GetDirectories(job.DestinationPath));
+        Assert.Equal("yeni içerik", File.ReadAllText(Path.Combine(backup, "degisen.txt")));
+    }
+
+    [Fact]
     public async Task DifferentialBackupSkipsFilesUnchangedSinceTheBaseline()
     {
         string old = _temp.File("kaynak/eski.txt");
