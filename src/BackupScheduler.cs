@@ -160,13 +160,18 @@ namespace TelraTia
                 var job = store?.Jobs.FirstOrDefault(j => j.Id == jobId && !j.IsDeleted && j.Status == "Aktif");
                 if (job != null)
                 {
-                    var run = await BackupEngine.RunJobAsync(job);
+                    var run = await BackupEngine.RunJobAsync(job, LastFullBackupTime(store!, job.Id));
                     job.LastRun = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                     job.LastResult = run.Result;
                     _onJobCompleted.Invoke(run, job);
                 }
             }
         }
+
+        // Fark yedeğin tabanı: görevin ilk başarılı çalıştırması, yani tam yedeği
+        private static string LastFullBackupTime(TelraTiaStore store, int jobId) =>
+            store.Runs.Where(r => r.JobId == jobId && r.Result == "Başarılı")
+                      .OrderBy(r => r.StartTime).FirstOrDefault()?.StartTime ?? "";
 
         // ── Zaman Çizelgesi Zamanlayıcısı ───────────────────────────────
         private async Task CheckTimeSchedulesAsync()
@@ -211,7 +216,7 @@ namespace TelraTia
 
             foreach (var job in jobsToRun)
             {
-                var run = await BackupEngine.RunJobAsync(job);
+                var run = await BackupEngine.RunJobAsync(job, LastFullBackupTime(store, job.Id));
                 job.LastRun = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                 job.LastResult = run.Result;
                 _onJobCompleted.Invoke(run, job);
@@ -257,7 +262,7 @@ namespace TelraTia
                     string? destRoot = Path.GetPathRoot(Path.GetFullPath(job.DestinationPath))?.ToUpperInvariant();
                     if (!string.IsNullOrEmpty(destRoot) && newlyInserted.Contains(destRoot))
                     {
-                        var run = await BackupEngine.RunJobAsync(job);
+                        var run = await BackupEngine.RunJobAsync(job, LastFullBackupTime(store, job.Id));
                         job.LastRun = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                         job.LastResult = run.Result;
                         _onJobCompleted.Invoke(run, job);

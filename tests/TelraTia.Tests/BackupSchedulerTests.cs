@@ -28,11 +28,24 @@ public class BackupSchedulerTests : IDisposable
         };
     }
 
-    private BackupScheduler Scheduler(TelraTiaStore store) => new(() => store, (run, job) =>
+    private async Task RunUntilAJobCompletes(TelraTiaStore store, Func<Task>? whileRunning = null)
     {
-        _completed.Enqueue((run, job));
-        _done.TrySetResult();
-    });
+        var scheduler = new BackupScheduler(() => store, (run, job) =>
+        {
+            _completed.Enqueue((run, job));
+            _done.TrySetResult();
+        });
+        scheduler.Start();
+        try
+        {
+            if (whileRunning != null) await whileRunning();
+            await _done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            scheduler.Stop();
+        }
+    }
 
     [Fact]
     public async Task ActiveHourlyPlanRunsOnFirstTickAndDeletedPlanDoesNot()
@@ -41,17 +54,8 @@ public class BackupSchedulerTests : IDisposable
         deleted.IsDeleted = true;
         deleted.Status = "Silindi";
         var hourly = Job(2, "Saatlik");
-        var scheduler = Scheduler(new TelraTiaStore { Jobs = { deleted, hourly } });
 
-        scheduler.Start();
-        try
-        {
-            await _done.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-        finally
-        {
-            scheduler.Stop();
-        }
+        await RunUntilAJobCompletes(new TelraTiaStore { Jobs = { deleted, hourly } });
 
         var (run, job) = Assert.Single(_completed);
         Assert.Same(hourly, job);
@@ -61,23 +65,33 @@ public class BackupSchedulerTests : IDisposable
     }
 
     [Fact]
+    public async Task ScheduledDifferentialPlanCopiesOnlyFilesChangedSinceTheFullBackup()
+    {
+        var job = Job(1, "Saatlik");
+        job.BackupType = "Fark Yedek";
+        File.SetLastWriteTime(_temp.File("kaynak1/eski.txt"), DateTime.Now.AddDays(-5));
+        File.SetLastWriteTime(_temp.File("kaynak1/orta.txt"), DateTime.Now.AddDays(-2));
+        var store = new TelraTiaStore { Jobs = { job } };
+        foreach (int daysAgo in new[] { 3, 1 })
+            store.Runs.Add(new BackupRun { JobId = 1, Result = "Başarılı", StartTime = DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss") });
+
+        await RunUntilAJobCompletes(store);
+
+        var (run, _) = Assert.Single(_completed);
+        Assert.Equal(("Başarılı", 2, 1), (run.Result, run.CopiedFiles, run.SkippedFiles));
+    }
+
+    [Fact]
     public async Task FolderChangePlanRunsAfterAFileChanges()
     {
         var live = Job(1, "Klasör Değişince");
-        var scheduler = Scheduler(new TelraTiaStore { Jobs = { live } });
 
-        scheduler.Start();
-        try
+        await RunUntilAJobCompletes(new TelraTiaStore { Jobs = { live } }, async () =>
         {
             await Task.Delay(500);
             Assert.Empty(_completed);
             _temp.File("kaynak1/yeni.txt", "değişti");
-            await _done.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-        finally
-        {
-            scheduler.Stop();
-        }
+        });
 
         var (run, job) = Assert.Single(_completed);
         Assert.Same(live, job);
