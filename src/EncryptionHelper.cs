@@ -38,9 +38,15 @@ namespace TelraTia
 
             using var fsSource = new FileStream(sourceFile, FileMode.Open, FileAccess.Read);
             using var cryptoStream = new CryptoStream(fsSource, aes.CreateDecryptor(), CryptoStreamMode.Read);
-            using var fsDest = new FileStream(destFile, FileMode.Create, FileAccess.Write);
-
-            cryptoStream.CopyTo(fsDest);
+            // Önce geçici dosyaya çöz: yanlış parola mevcut hedef dosyayı bozmasın
+            string tempFile = destFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                using (var fsDest = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                    cryptoStream.CopyTo(fsDest);
+                File.Move(tempFile, destFile, true);
+            }
+            finally { File.Delete(tempFile); }
         }
     }
 }

@@ -26,13 +26,14 @@ public class EncryptionHelperTests : IDisposable
     }
 
     [Fact]
-    public void WrongPasswordOrMissingSourceThrows()
+    public void WrongPasswordKeepsTheTargetFileAndMissingSourceThrows()
     {
         string source = _temp.File("rapor.docx", "Gizli rapor içeriği");
         EncryptionHelper.EncryptFile(source, source + ".telratia", "parola");
 
         Assert.ThrowsAny<CryptographicException>(() =>
-            EncryptionHelper.DecryptFile(source + ".telratia", Path.Combine(_temp.Path, "cikti"), "yanlis"));
+            EncryptionHelper.DecryptFile(source + ".telratia", source, "yanlis"));
+        Assert.Equal("Gizli rapor içeriği", File.ReadAllText(source));
         Assert.Throws<FileNotFoundException>(() =>
             EncryptionHelper.EncryptFile(Path.Combine(_temp.Path, "yok.docx"), Path.Combine(_temp.Path, "yok.enc"), "parola"));
     }
