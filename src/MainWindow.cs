@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             var dir = new DirectoryInfo(job.DestinationPath);
             if (!dir.Exists) return;
 
-            var oldFolders = dir.GetDirectories(job.JobName + "_*")
+            var oldFolders = dir.GetDirectories(job.JobName + "_????????_??????")
                 .OrderByDescending(d => d.CreationTime)
                 .Skip(_store.Settings.KeepLastXBackups)
                 .ToList();
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 try { folder.Delete(true); } catch { }
             }
 
-            var oldFiles = dir.GetFiles(job.JobName + "_*.zip*")
+            var oldFiles = dir.GetFiles(job.JobName + "_????????_??????.zip*")
                 .OrderByDescending(f => f.CreationTime)
                 .Skip(_store.Settings.KeepLastXBackups)
                 .ToList();
@@ -542,9 +542,12 @@ public partial class MainWindow : Window
                             throw new ArgumentException("Şifreli yedeklerin açılması için parola gereklidir.");
 
                         string tempZip = file + ".decrypted.zip";
-                        EncryptionHelper.DecryptFile(file, tempZip, password);
-                        ZipFile.ExtractToDirectory(tempZip, safeDest, true);
-                        File.Delete(tempZip);
+                        try
+                        {
+                            EncryptionHelper.DecryptFile(file, tempZip, password);
+                            ZipFile.ExtractToDirectory(tempZip, safeDest, true);
+                        }
+                        finally { File.Delete(tempZip); }
                     }
                     else if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                     {
@@ -793,6 +796,7 @@ public partial class MainWindow : Window
         AddInput(panel, "DefaultDestination", "Varsayılan Hedef", 250, _store.Settings.DefaultDestination);
         AddInput(panel, "KeepLastX", "Tutulacak Son Yedek Limiti", 160, _store.Settings.KeepLastXBackups.ToString());
         AddCombo(panel, "StartOnBoot", "Sistem Açılışında Başlat", 180, new[] { "Evet", "Hayır" });
+        ((ComboBox)_inputs["StartOnBoot"]).SelectedIndex = _store.Settings.StartOnBoot ? 0 : 1;
         panel.Children.Add(Action("Ayarları Kaydet", (_, _) =>
         {
             if (!EnsureLicensedForAction())
@@ -806,7 +810,6 @@ public partial class MainWindow : Window
             _store.Settings.UpdatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             SaveStore();
             if (_store.Settings.StartOnBoot) _scheduler?.Start();
-            else _scheduler?.Stop();
             MessageBox.Show("Ayarlar kaydedildi.", AppName);
             ShowModule("Settings");
         }));
@@ -959,9 +962,11 @@ public partial class MainWindow : Window
                 _store = System.Text.Json.JsonSerializer.Deserialize<TelraTiaStore>(json, _jsonOptions) ?? new TelraTiaStore();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             _store = new TelraTiaStore();
+            try { File.Copy(_dataPath, _dataPath + ".bozuk", true); } catch { }
+            MessageBox.Show("Kayıt dosyası okunamadı, boş kayıtla başlatıldı. Eski dosya korundu: " + _dataPath + ".bozuk\nDetay: " + ex.Message, AppName);
         }
     }
 
@@ -973,8 +978,9 @@ public partial class MainWindow : Window
             File.WriteAllText(backupPath, System.Text.Json.JsonSerializer.Serialize(_store, _jsonOptions));
             File.WriteAllText(_dataPath, System.Text.Json.JsonSerializer.Serialize(_store, _jsonOptions));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MessageBox.Show("Veriler kaydedilemedi! Değişiklikler yeniden başlatınca kaybolabilir.\nDetay: " + ex.Message, AppName);
         }
     }
 
@@ -992,6 +998,7 @@ public partial class MainWindow : Window
             Details = category + " | " + details,
             CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
         });
+        SaveStore();
     }
 
     private async Task RunSelectedJobAsync()
@@ -1015,7 +1022,7 @@ public partial class MainWindow : Window
         {
             var lastRun = _store.Runs
                 .Where(r => r.JobId == job.Id && r.Result == "Başarılı")
-                .OrderByDescending(r => r.StartTime)
+                .OrderBy(r => r.StartTime)
                 .FirstOrDefault();
             if (lastRun != null) differentialBaseline = lastRun.StartTime;
         }
