@@ -169,7 +169,7 @@ namespace TelraTia
         }
 
         // Fark yedeğin tabanı: görevin ilk başarılı çalıştırması, yani tam yedeği
-        private static string LastFullBackupTime(TelraTiaStore store, int jobId) =>
+        public static string LastFullBackupTime(TelraTiaStore store, int jobId) =>
             store.Runs.Where(r => r.JobId == jobId && r.Result == "Başarılı")
                       .OrderBy(r => r.StartTime).FirstOrDefault()?.StartTime ?? "";
 

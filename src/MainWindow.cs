@@ -1020,11 +1020,7 @@ public partial class MainWindow : Window
         string differentialBaseline = "";
         if (job.BackupType == "Fark Yedek")
         {
-            var lastRun = _store.Runs
-                .Where(r => r.JobId == job.Id && r.Result == "Başarılı")
-                .OrderBy(r => r.StartTime)
-                .FirstOrDefault();
-            if (lastRun != null) differentialBaseline = lastRun.StartTime;
+            differentialBaseline = BackupScheduler.LastFullBackupTime(_store, job.Id);
         }
 
         var run = await BackupEngine.RunJobAsync(job, differentialBaseline);
@@ -1045,7 +1041,6 @@ public partial class MainWindow : Window
         }
         File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
         AddEvent("Report", "CSV Export", "Başarılı", path);
-        SaveStore();
         return path;
     }
 
