@@ -145,7 +145,7 @@ namespace TelraTia
 
             foreach (var kvp in _pendingDebounceTriggers)
             {
-                // Süresi geçmiş (6 sn admış) olanları tetikleme listesine al
+                // Süresi geçmiş (6 sn aşmış) olanları tetikleme listesine al
                 if (now >= kvp.Value)
                 {
                     readyToTrigger.Add(kvp.Key);
