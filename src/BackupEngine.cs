@@ -141,9 +141,9 @@ namespace TelraTia
 
         private static List<FileInfo> GetFilteredFiles(string sourceDir, string? filters, bool recurse)
         {
-            var file = new List<FileInfo>();
+            var files = new List<FileInfo>();
             var dirInfo = new DirectoryInfo(sourceDir);
-            if (!dirInfo.Exists) return file;
+            if (!dirInfo.Exists) return files;
 
             var allowedExtensions = new List<string>();
             if (!string.IsNullOrWhiteSpace(filters) && filters != "*")
@@ -157,9 +157,9 @@ namespace TelraTia
             {
                 if (allowedExtensions.Count > 0 && !allowedExtensions.Contains(f.Extension.ToLowerInvariant()))
                     continue;
-                file.Add(f);
+                files.Add(f);
             }
-            return file;
+            return files;
         }
 
         private static async Task CopyDirectoryAsync(string sourceDir, string destinationDir, BackupJob job, BackupRun run, DateTime lastFullTime)

@@ -760,8 +760,8 @@ public partial class MainWindow : Window
 
             try
             {
-                string text = Path.Combine(AppContext.BaseDirectory, "exports", $"telratia-saglik-{DateTime.Now:yyyyMMdd}.txt");
-                Directory.CreateDirectory(Path.GetDirectoryName(text)!);
+                string path = Path.Combine(AppContext.BaseDirectory, "exports", $"telratia-saglik-{DateTime.Now:yyyyMMdd}.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var sb = new StringBuilder();
                 sb.AppendLine("==================================================");
                 sb.AppendLine("          TELRATIA - VERİ KORUMA RAPORU        ");
@@ -773,8 +773,8 @@ public partial class MainWindow : Window
                 sb.AppendLine($"Hatalı İşlem   : {_store.Runs.Count(r => r.Result == "Başarısız")} adet");
                 sb.AppendLine($"Korunan Boyut  : {FormatBytes(_store.Runs.Sum(r => r.TotalBytes))}");
                 sb.AppendLine("==================================================");
-                File.WriteAllText(text, sb.ToString(), Encoding.UTF8);
-                MessageBox.Show("TXT Rapor oluşturuldu:\n" + text, AppName);
+                File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+                MessageBox.Show("TXT Rapor oluşturuldu:\n" + path, AppName);
             }
             catch (Exception ex)
             {
