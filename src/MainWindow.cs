@@ -1052,9 +1052,9 @@ public partial class MainWindow : Window
         TxtSidebarStatus.Foreground = _licenseUnlocked ? Brush("#10B981") : Brush("#EF4444");
     }
 
-    private int NextId<T>(IEnumerable<T> collection) where T : class
+    private int NextId<T>(IEnumerable<T> collection) where T : SoftRecord
     {
-        return !collection.Any() ? 1 : collection.Max(x => (int)(x.GetType().GetProperty("Id")?.GetValue(x) ?? 0)) + 1;
+        return !collection.Any() ? 1 : collection.Max(x => x.Id) + 1;
     }
 
     private void AddFolderInput(Panel panel, string key, string label, double width, string value = "")
